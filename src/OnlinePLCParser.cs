@@ -122,7 +122,7 @@ namespace TWCatTagProvider
             return Symbol.Size;
         }
 
-        private Member GetMember(ref TcAdsSymbolInfo Symbol)
+        private TagSourceLibrary.Data.Member GetMember(ref TcAdsSymbolInfo Symbol)
         {
             TagType ttSymbolType = Symbols.GetConvertedType(Symbol.Type);
 
@@ -177,7 +177,7 @@ namespace TWCatTagProvider
             }
             
             // String members encode their buffer length as "name:length".
-            return new Member(Symbol.ShortName, Symbol.ShortName, ttSymbolType,
+            return new TagSourceLibrary.Data.Member(Symbol.ShortName, Symbol.ShortName, ttSymbolType,
                 ttSymbolType == TagType.String ? Symbol.ShortName + ':' + GetStrLen(ref Symbol) : Symbol.ShortName);
         }
 
