@@ -436,7 +436,7 @@ namespace TWCatTagProvider
 								{
 									// The function-block marker is a fixed GUID value on the type
 									// child.
-									if (it.Current.GetAttribute("GUID", "") == "10000000")
+									if (String.Compare(it.Current.Name, "GUID", true) == 0 && it.Current.Value == "10000000")
 									{
 										return true;
 									}
