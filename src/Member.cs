@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Xml.XPath;
 
 namespace TWCatTagProvider
@@ -62,7 +61,7 @@ namespace TWCatTagProvider
 
             foreach (XPathNavigator xPathNav in itrSubItems)
             {
-                if (xPathNav.HasChildren && Symbols.IsClassOrArray(xPathNav))
+                if (Symbols.IsClassOrArray(xPathNav))
                 {
                     XPathNavigator xPathNav2 = xPathNav.Clone();
                     xPathNav2.MoveToFirstChild();
