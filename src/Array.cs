@@ -16,6 +16,11 @@ namespace TWCatTagProvider
 
         private List<Info> _arrays = new List<Info>();
 
+        /// <summary>
+        /// The lower bound of each dimension, filled by GetArray.
+        /// </summary>
+        public List<int> LBounds = new List<int>();
+
         public Array(string type)
         {
             _type = type;
@@ -53,6 +58,7 @@ namespace TWCatTagProvider
                                           Convert.ToInt32(itrArray.Current.SelectSingleNode("Elements").Value)
                         };
                         nameTable += (arg[0] + arg[1] - 1).ToString();
+                        LBounds.Add(arg[0]);
                         // CurrentPosition is 1-based, so a comma goes after every dimension except
                         // the last, giving "[10,4]".
                         if (itrArray.CurrentPosition < itrArray.Count)

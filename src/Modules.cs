@@ -6,18 +6,16 @@ using System.Xml.XPath;
 namespace TWCatTagProvider
 {
     /// <summary>
-    /// Walks every Symbol of every DataArea and sends each one to the symbol list builder as a
-    /// top-level entry.
+    /// Walks every Symbol of every DataArea under the given node and sends each one to the symbol
+    /// list builder as a top-level entry.
     /// </summary>
     class Modules
     {
-        public static void FillList(List<Info> listInfo, ref Stack<string> alreadyVisited)
+        public static void FillList(List<Info> listInfo, XPathNavigator xPathNav1, ref Stack<string> alreadyVisited)
         {
-            XPathNavigator xPathNav1 = XPathNodeExtensions.SelectSingleNodeFast("descendant::DataAreas");
-
             if (xPathNav1 != null)
             {
-                XPathNodeIterator itrDataAreas = xPathNav1.Select("DataArea");
+                XPathNodeIterator itrDataAreas = xPathNav1.Select("descendant::DataAreas/DataArea");
 
                 if (itrDataAreas != null)
                 {

@@ -206,7 +206,7 @@ namespace TWCatTagProvider
             if(n > 0)
             {
                 string s = retName.Substring(0, n);
-                retName = retName.Replace(s + ".", s + "/");
+                retName = s + "/" + retName.Substring(n + 1);
             }
             n = retName.LastIndexOf(']');
             if(n+1 == retName.Length)
@@ -281,7 +281,7 @@ namespace TWCatTagProvider
             if(_sizes.Length > 0)
             {
                 n = retName.LastIndexOf(",");
-                if(n >= 0)
+                if(n > retName.LastIndexOf("["))
                 {
                     retName = retName.Substring(0, n+1);
                 }

@@ -41,8 +41,8 @@ namespace TWCatTagProvider
         #endregion
 
         /// <summary>
-        /// alreadyVisited holds the chain of types currently being expanded. Every path pushes
-        /// exactly once and pops once before it returns.
+        /// alreadyVisited holds the chain of types currently being expanded. Every path after the
+        /// loop check pushes exactly once and pops once before it returns.
         /// </summary>
         public static void FillList(List<Info> listInfo, XPathNavigator xPathNav, string name, string type, bool isEndMember, ref Stack<string> alreadyVisited)
         {
@@ -50,10 +50,6 @@ namespace TWCatTagProvider
             if(alreadyVisited.Contains(type) && IsClassOrArray(xPathNav) && GetConvertedType(type) == TagSourceLibrary.Data.TagType.Unknown)
             {
                 listInfo.Add(new Info(name, "POINTER"));
-                // This pops the entry of the enclosing call, since this call has not pushed yet.
-                // The enclosing call then pops again at its end, which is only guarded by the
-                // Count check.
-                alreadyVisited.Pop();
                 return;
             }
             alreadyVisited.Push(type);
@@ -134,9 +130,9 @@ namespace TWCatTagProvider
                                 case 1:
                                     if (index[0] < 0)
                                         overflowError = true;
-                                    // Indices run from 0 to the upper bound, not from LBound. For
-                                    // example, ARRAY [1..3] gives the indices 0 to 3.
-                                    for (int i = 0; i <= index[0]; i++)
+                                    // Indices run from LBound to the upper bound. For example,
+                                    // ARRAY [1..3] gives the indices 1 to 3.
+                                    for (int i = arrayExt.LBounds[0]; i <= index[0]; i++)
                                     {
                                         subScript.Add(i + "_");
                                         index2.Add(i.ToString());
@@ -145,9 +141,9 @@ namespace TWCatTagProvider
                                 case 2:
                                     if (index[0] < 0 || index[1] < 0)
                                         overflowError = true;
-                                    for (int i = 0; i <= index[0]; i++)
+                                    for (int i = arrayExt.LBounds[0]; i <= index[0]; i++)
 			                        {
-                                       for (int j = 0; j <= index[1]; j++) 
+                                       for (int j = arrayExt.LBounds[1]; j <= index[1]; j++) 
 		                                {
 				                            subScript.Add(i + "_" + j + "_");
 		                                    index2.Add(i.ToString() + "," + j.ToString());
@@ -159,11 +155,11 @@ namespace TWCatTagProvider
                                     if (index[0] < 0 || index[1] < 0 || index[2] < 0)
                                         overflowError = true;
 
-                                    for (int i = 0; i <= index[0]; i++)
+                                    for (int i = arrayExt.LBounds[0]; i <= index[0]; i++)
 			                        {
-                                       for (int j = 0; j <= index[1]; j++) 
+                                       for (int j = arrayExt.LBounds[1]; j <= index[1]; j++) 
 		                                {
-                                           for (int k = 0; k <= index[2]; k++)
+                                           for (int k = arrayExt.LBounds[2]; k <= index[2]; k++)
 		                                   {
 				                                subScript.Add(i + "_" + j + "_" + k + "_");
 		                                        index2.Add(i.ToString() + "," + j.ToString() + "," + k.ToString());
@@ -218,7 +214,6 @@ namespace TWCatTagProvider
                 }
             }
 
-            // Guarded because the early return paths may already have emptied the stack.
             if (alreadyVisited.Count != 0)
                 alreadyVisited.Pop();
         }

@@ -89,9 +89,9 @@ namespace TWCatTagProvider
 									// turned into a single POINTER entry.
 									if(maxIndices[0] < 0)
 										isPointerInName = true;
-									// Indices start at 0 and include the upper bound, so an upper
-									// index of 2 yields 0_, 1_ and 2_.
-									for(int index = 0; index <= maxIndices[0]; index++)
+									// Indices start at the lower bound and include the upper
+									// bound, so [1..2] yields 1_ and 2_.
+									for(int index = arrayMember.LBounds[0]; index <= maxIndices[0]; index++)
 									{
 										arrayNamePostfix.Add(index.ToString() + "_");
 										arrayBrowseNames.Add(index.ToString());
@@ -100,9 +100,9 @@ namespace TWCatTagProvider
 								case 2:
 									if (maxIndices[0] < 0 || maxIndices[1] < 0)
 										isPointerInName = true;
-									for (int indexOuter = 0; indexOuter <= maxIndices[0]; indexOuter++)
+									for (int indexOuter = arrayMember.LBounds[0]; indexOuter <= maxIndices[0]; indexOuter++)
 									{
-										for (int indexInner = 0; indexInner <= maxIndices[1]; indexInner++)
+										for (int indexInner = arrayMember.LBounds[1]; indexInner <= maxIndices[1]; indexInner++)
 										{
 											// Postfix and browse name lists stay in step; entry k
 											// of one always matches entry k of the other.
@@ -114,11 +114,11 @@ namespace TWCatTagProvider
 								case 3:
 									if (maxIndices[0] < 0 || maxIndices[1] < 0 || maxIndices[2] < 0)
 										isPointerInName = true;
-									for (int indexLevel1 = 0; indexLevel1 <= maxIndices[0]; indexLevel1++)
+									for (int indexLevel1 = arrayMember.LBounds[0]; indexLevel1 <= maxIndices[0]; indexLevel1++)
 									{
-										for (int indexLevel2 = 0; indexLevel2 <= maxIndices[1]; indexLevel2++)
+										for (int indexLevel2 = arrayMember.LBounds[1]; indexLevel2 <= maxIndices[1]; indexLevel2++)
 										{
-											for (int indexLevel3 = 0; indexLevel3 <= maxIndices[2]; indexLevel3++)
+											for (int indexLevel3 = arrayMember.LBounds[2]; indexLevel3 <= maxIndices[2]; indexLevel3++)
 											{
 												arrayNamePostfix.Add(indexLevel1 + "_" + indexLevel2 + "_" + indexLevel3 + "_");
 												arrayBrowseNames.Add(indexLevel1 + "," + indexLevel2 + "," + indexLevel3);

@@ -40,7 +40,7 @@ namespace TWCatTagProvider
 					foreach (XPathNavigator node in xpathNav.Select(xpathNav.Name == "TcModuleClass" ? "descendant::Modules" : "descendant::Module"))
 					{
 						System.Collections.Generic.Stack<string> alreadyVisited = new System.Collections.Generic.Stack<string>();
-						 Modules.FillList(listInfo, ref alreadyVisited);
+						 Modules.FillList(listInfo, node, ref alreadyVisited);
 					}
 
 					// The shared structure table is rebuilt on each read, so layouts from an

@@ -80,8 +80,18 @@ namespace TWCatTagProvider.Tests
     <SubItem><Name>stIn</Name><Type Decoration='D_IN'>ST_In</Type></SubItem></DataType>
   <DataType><Name>ARRAY [1..2] OF STRING(8)</Name><Type>STRING(8)</Type>
     <ArrayInfo><LBound>1</LBound><Elements>2</Elements></ArrayInfo></DataType>
+  <DataType><Name Decoration='D_A'>ST_A</Name><SubItem><Name>b</Name><Type Decoration='D_B'>ST_B</Type></SubItem>
+    <SubItem><Name>b2</Name><Type Decoration='D_B'>ST_B</Type></SubItem></DataType>
+  <DataType><Name Decoration='D_B'>ST_B</Name><SubItem><Name>a</Name><Type Decoration='D_A'>ST_A</Type></SubItem>
+    <SubItem><Name>v</Name><Type Decoration='D_V'>ARRAY [0..2] OF INT</Type></SubItem></DataType>
+  <DataType><Name>ARRAY [0..2] OF INT</Name><Type>INT</Type>
+    <ArrayInfo><LBound>0</LBound><Elements>3</Elements></ArrayInfo></DataType>
+  <DataType><Name>ARRAY [0..1,0..1] OF ST_B</Name><Type Decoration='D_B'>ST_B</Type>
+    <ArrayInfo><LBound>0</LBound><Elements>2</Elements></ArrayInfo><ArrayInfo><LBound>0</LBound><Elements>2</Elements></ArrayInfo></DataType>
 </DataTypes><Symbols>
   <Symbol><Name>MAIN.stOut</Name><Type Decoration='D_OUT'>ST_Out</Type></Symbol>
+  <Symbol><Name>MAIN.stA</Name><Type Decoration='D_A'>ST_A</Type></Symbol>
+  <Symbol><Name>MAIN.aB</Name><Type Decoration='D_AB'>ARRAY [0..1,0..1] OF ST_B</Type></Symbol>
   <Symbol><Name>MAIN.x</Name><Type>T_UNDESCRIBED</Type></Symbol>
 </Symbols></PlcProjectInfo>");
 
@@ -90,12 +100,17 @@ namespace TWCatTagProvider.Tests
             // A structure holding a structure is split into its members; the inner one is a tag.
             Assert.Equal(TagType.MBool, Find(tags, "MAIN.stOut.b").Type);
             Assert.Equal("ST_IN", Find(tags, "MAIN.stOut.stIn").StructureName);
-            // An array member of a last-level structure gives one member per element, from index
-            // 0 to the upper bound, each at its element's address.
-            Assert.Equal(new[] { "n", "a_0_", "a_1_", "a_2_" }, source.Structures["ST_IN"].Members.Select(m => m.Name));
+            // An array member of a last-level structure gives one member per element, from its
+            // lower bound to its upper bound, each at its element's address.
+            Assert.Equal(new[] { "n", "a_1_", "a_2_" }, source.Structures["ST_IN"].Members.Select(m => m.Name));
             Assert.Equal("a[2]:8", source.Structures["ST_IN"]["a_2_"].CommUrl);
             // A type the file does not describe has no members: a cloud URL tag.
             Assert.Equal(TagType.MCloadURL, Find(tags, "MAIN.x").Type);
+            // A structure met again in its own chain is a pointer, however often the chain
+            // branches.
+            Assert.Equal(TagType.MCloadURL, Find(tags, "MAIN.stA.b2.a").Type);
+            // A member array in an array of structures keeps both in its target name.
+            Assert.Equal("MAIN.aB_%%i0%%_%%i1%%_.v", Find(tags, "MAIN.aB[%%i0%%,%%i1%%].v[?]").TargetName);
         }
 
         [Fact]
@@ -112,8 +127,11 @@ namespace TWCatTagProvider.Tests
             Assert.Equal("ST_AXIS", Find(tags, "GVL.stAxis2").StructureName);
             foreach (string name in new[] { "GVL.stLink", "GVL.pValue", "GVL.fbTimer" })
                 Assert.Equal(TagType.MCloadURL, Find(tags, name).Type);
-            Assert.Equal(12, tags.Length);
-            Assert.Equal(3, Assert.Single(source.Structures).Value.Members.Length);
+            // Each module gives its own symbols.
+            Assert.Equal(TagType.MLInt, Find(tags, "GVL2.nLevel").Type);
+            Assert.Equal(13, tags.Length);
+            Assert.Equal(new[] { "nPos", "fSpeed", "sLabel", "aLimit_1_", "aLimit_2_" },
+                Assert.Single(source.Structures).Value.Members.Select(m => m.Name));
         }
 
         [Fact]
