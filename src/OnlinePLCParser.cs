@@ -31,19 +31,27 @@ namespace TWCatTagProvider
         public OnlinePLCParser()
         {
             // TwinCAT.Ads is loaded from an embedded resource when normal resolution fails. The
-            // handler must be attached before any ADS type is used.
+            // handler must be attached before any ADS type is used, and only once however many
+            // parsers are made.
+            AppDomain.CurrentDomain.AssemblyResolve -= new ResolveEventHandler(CurrentDomain_AssemblyResolve);
             AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(CurrentDomain_AssemblyResolve);
         }
 
+        private static Assembly _adsAssembly;
+
         static Assembly CurrentDomain_AssemblyResolve(object sender, ResolveEventArgs args)
         {
-            // Every failed assembly resolution in the domain comes here and is answered with the
-            // embedded ADS assembly, whatever was requested.
+            // Every failed assembly resolution in the domain comes here. Only TwinCAT.Ads is
+            // answered, with the embedded assembly, which is loaded once.
+            if (new AssemblyName(args.Name).Name != "TwinCAT.Ads")
+                return null;
+            if (_adsAssembly != null)
+                return _adsAssembly;
             using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("TWCatTagProvider." + "TwinCAT.Ads.dll"))
             {
                 byte[] assemblyData = new byte[stream.Length];
                 stream.Read(assemblyData, 0, assemblyData.Length);
-                return Assembly.Load(assemblyData);
+                return _adsAssembly = Assembly.Load(assemblyData);
             }
         }
 
@@ -54,14 +62,16 @@ namespace TWCatTagProvider
         public Tag[] ReadTags(string strDriverStn, string strSourceName, Dictionary<string, Structure> Structures)
         {
             AmsAddress address = null;
-            // strDriverStn must look like "NetId:Port". Without a colon, IndexOf gives -1 and
-            // Substring throws before the try block.
-            string sAMS_NetID = strDriverStn.Substring(0, strDriverStn.IndexOf(':'));
-            string sAMS_Port = strDriverStn.Substring(strDriverStn.IndexOf(':') + 1).ToUpper();
+            // strDriverStn must look like "NetId:Port". Without a colon, Substring throws and the
+            // address counts as invalid.
+            string sAMS_NetID = strDriverStn;
+            string sAMS_Port = "";
             int iAMS_Port;
 
             try
             {
+                sAMS_NetID = strDriverStn.Substring(0, strDriverStn.IndexOf(':'));
+                sAMS_Port = strDriverStn.Substring(strDriverStn.IndexOf(':') + 1).ToUpper();
                 // The port can be decimal or hex with a 0x prefix, for example "0x321" is 801.
                 iAMS_Port = sAMS_Port.StartsWith("0X") ?
                     Int32.Parse(sAMS_Port.Substring(2), System.Globalization.NumberStyles.HexNumber)
@@ -83,7 +93,7 @@ namespace TWCatTagProvider
 
             try
             {
-                TcAdsClient adsClient = new TcAdsClient();
+                using TcAdsClient adsClient = new TcAdsClient();
                 
                 adsClient.Connect(address.NetId, address.Port);
                 List<Tag> tags = new List<Tag>();
@@ -133,22 +143,22 @@ namespace TWCatTagProvider
                 switch (Symbol.Datatype)
                 {
                     case AdsDatatypeId.ADST_INT16:
-                        ttSymbolType = Symbols.GetConvertedType("SINT");
-                        break;
-                    case AdsDatatypeId.ADST_INT32:
                         ttSymbolType = Symbols.GetConvertedType("INT");
                         break;
-                    case AdsDatatypeId.ADST_INT64:
+                    case AdsDatatypeId.ADST_INT32:
                         ttSymbolType = Symbols.GetConvertedType("DINT");
                         break;
-                    case AdsDatatypeId.ADST_UINT16:
-                        ttSymbolType = Symbols.GetConvertedType("USINT");
+                    case AdsDatatypeId.ADST_INT64:
+                        ttSymbolType = Symbols.GetConvertedType("LINT");
                         break;
-                    case AdsDatatypeId.ADST_UINT32:
+                    case AdsDatatypeId.ADST_UINT16:
                         ttSymbolType = Symbols.GetConvertedType("UINT");
                         break;
-                    case AdsDatatypeId.ADST_UINT64:
+                    case AdsDatatypeId.ADST_UINT32:
                         ttSymbolType = Symbols.GetConvertedType("UDINT");
+                        break;
+                    case AdsDatatypeId.ADST_UINT64:
+                        ttSymbolType = Symbols.GetConvertedType("ULINT");
                         break;
                     case AdsDatatypeId.ADST_STRING:
                         ttSymbolType = Symbols.GetConvertedType("STRING");

@@ -36,7 +36,7 @@ namespace TwinCAT.Ads
         public int Port { get; }
     }
 
-    public class TcAdsClient
+    public class TcAdsClient : IDisposable
     {
         private List<TcAdsSymbolInfo> _topLevel;
 
@@ -82,6 +82,14 @@ namespace TwinCAT.Ads
                 all.Add(symbol);
             }
             _topLevel = topLevel;
+        }
+
+        /// <summary>
+        /// Closes the connection.
+        /// </summary>
+        public void Dispose()
+        {
+            _topLevel = null;
         }
 
         public TcAdsSymbolInfoLoader CreateSymbolInfoLoader()
