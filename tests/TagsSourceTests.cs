@@ -148,6 +148,7 @@ namespace TWCatTagProvider.Tests
             Assert.Equal(TagType.MStructure, Find(tags, "MAIN.stAxis").Type);
             // The structure's members are in its layout, not tags of their own.
             Assert.Equal(5, tags.Length);
+            Assert.Equal(new[] { "nPos", "fSpeed", "nTicks" }, source.Structures["ST_Axis"].Members.Select(m => m.Name));
             // A member of a type the plug-in does not know takes the PLC type of its ADS datatype
             // (a 64-bit integer is a LINT, which the tags carry as a string).
             Assert.Equal(new[] { TagType.Int, TagType.Float, TagType.String },
