@@ -14,18 +14,18 @@ namespace TWCatTagProvider
 		private static int MAX_MEMBER = 512;
 		private Dictionary<string, Structure> _structures;
 		private string _sourceName;
-		private string fullPathTpy;
+		private string fullPathTmc;
 
-		public TMCManager(Dictionary<string, Structure> structures, string fullPathTpy, string deviceName)
+		public TMCManager(Dictionary<string, Structure> structures, string fullPathTmc, string deviceName)
 		{
 			_structures = structures;
-			this.fullPathTpy = fullPathTpy;
+			this.fullPathTmc = fullPathTmc;
 			_sourceName = deviceName;
 		}
 
 		public Tag[] ReadTags()
 		{
-			XPathDocument xmlDoc = new XPathDocument(fullPathTpy);
+			XPathDocument xmlDoc = new XPathDocument(fullPathTmc);
 			if (xmlDoc != null)
 			{
 				XPathNavigator xpathNav;
