@@ -11,40 +11,40 @@ namespace TWCatTagProvider
     /// </summary>
     class Modules
     {
-        public static void FillList(List<Info> listInfo, XPathNavigator xPathNav1, ref Stack<string> alreadyVisited)
+        public static void FillList(List<Info> listInfo, XPathNavigator module, ref Stack<string> alreadyVisited)
         {
-            if (xPathNav1 != null)
+            if (module != null)
             {
-                XPathNodeIterator itrDataAreas = xPathNav1.Select("descendant::DataAreas/DataArea");
+                XPathNodeIterator itrDataAreas = module.Select("descendant::DataAreas/DataArea");
 
                 if (itrDataAreas != null)
                 {
                     XPathNodeIterator itrSymbols;
-                    XPathNodeIterator itrSymbols2;
+                    XPathNodeIterator itrSymbolChildren;
                     
-                    foreach (XPathNavigator xPathNav2 in itrDataAreas)
+                    foreach (XPathNavigator dataArea in itrDataAreas)
                     {
-                        itrSymbols = xPathNav2.Select("Symbol");
+                        itrSymbols = dataArea.Select("Symbol");
                         if (itrSymbols != null)
                         {
-                            foreach (XPathNavigator xPathNav3 in itrSymbols)
+                            foreach (XPathNavigator symbol in itrSymbols)
                             {
-                                if (xPathNav3.HasChildren)
+                                if (symbol.HasChildren)
                                 {
-                                    itrSymbols2 = xPathNav3.SelectChildren("", "");
-                                    itrSymbols2.MoveNext();
-                                    string name = itrSymbols2.Current.Value;
+                                    itrSymbolChildren = symbol.SelectChildren("", "");
+                                    itrSymbolChildren.MoveNext();
+                                    string name = itrSymbolChildren.Current.Value;
                                     // The first child is the name. The type is the second child
                                     // when there are fewer than two children, and otherwise the
                                     // third, skipping the child between them.
-                                    if (itrSymbols2.Count < 2)
-                                        itrSymbols2.MoveNext();
+                                    if (itrSymbolChildren.Count < 2)
+                                        itrSymbolChildren.MoveNext();
                                     else
                                     {
-                                        itrSymbols2.MoveNext();
-                                        itrSymbols2.MoveNext();
+                                        itrSymbolChildren.MoveNext();
+                                        itrSymbolChildren.MoveNext();
                                     }
-                                    SymbolsTMC.FillList(listInfo, xPathNav3, name, itrSymbols2.Current.Value, false, ref alreadyVisited);
+                                    SymbolsTMC.FillList(listInfo, symbol, name, itrSymbolChildren.Current.Value, false, ref alreadyVisited);
                                 }
                             }
                         }
