@@ -88,8 +88,7 @@ namespace TWCatTagProvider
                     int pos2 = type.IndexOf(')');
                     if (pos1 > 0 && pos2 > 0)
                     {
-                       string s =  type.Substring(0, pos1);
-                       type = s;
+                       type = type.Substring(0, pos1);
                     }
                 }
                 listInfo.Add(new Info(name, type, "", strLength));
@@ -115,54 +114,54 @@ namespace TWCatTagProvider
 
                             int dimension = dimensionArray.Length;
  
-                            int[] index = new int[dimension];
+                            int[] maxIndices = new int[dimension];
                             for (int j = 0; j < dimension; j++)
-                                index[j] = Convert.ToInt32(dimensionArray[j]);
+                                maxIndices[j] = Convert.ToInt32(dimensionArray[j]);
 
                             // A negative upper bound marks the array as unusable, and a single
                             // pointer entry is added in its place.
                             bool overflowError = false;
                             List <string> subScript = new List<string>();
-                            List<string> index2 = new List<string>();
+                            List<string> browseIndices = new List<string>();
 
                             switch (dimension)
                             {
                                 case 1:
-                                    if (index[0] < 0)
+                                    if (maxIndices[0] < 0)
                                         overflowError = true;
                                     // Indices run from LBound to the upper bound. For example,
                                     // ARRAY [1..3] gives the indices 1 to 3.
-                                    for (int i = arrayExt.LBounds[0]; i <= index[0]; i++)
+                                    for (int i = arrayExt.LBounds[0]; i <= maxIndices[0]; i++)
                                     {
                                         subScript.Add(i + "_");
-                                        index2.Add(i.ToString());
+                                        browseIndices.Add(i.ToString());
                                     }
                                     break;
                                 case 2:
-                                    if (index[0] < 0 || index[1] < 0)
+                                    if (maxIndices[0] < 0 || maxIndices[1] < 0)
                                         overflowError = true;
-                                    for (int i = arrayExt.LBounds[0]; i <= index[0]; i++)
+                                    for (int i = arrayExt.LBounds[0]; i <= maxIndices[0]; i++)
 			                        {
-                                       for (int j = arrayExt.LBounds[1]; j <= index[1]; j++) 
+                                       for (int j = arrayExt.LBounds[1]; j <= maxIndices[1]; j++) 
 		                                {
 				                            subScript.Add(i + "_" + j + "_");
-		                                    index2.Add(i.ToString() + "," + j.ToString());
+		                                    browseIndices.Add(i.ToString() + "," + j.ToString());
 		                                }
 			                        }
                
                                     break;
                                 case 3:
-                                    if (index[0] < 0 || index[1] < 0 || index[2] < 0)
+                                    if (maxIndices[0] < 0 || maxIndices[1] < 0 || maxIndices[2] < 0)
                                         overflowError = true;
 
-                                    for (int i = arrayExt.LBounds[0]; i <= index[0]; i++)
+                                    for (int i = arrayExt.LBounds[0]; i <= maxIndices[0]; i++)
 			                        {
-                                       for (int j = arrayExt.LBounds[1]; j <= index[1]; j++) 
+                                       for (int j = arrayExt.LBounds[1]; j <= maxIndices[1]; j++) 
 		                                {
-                                           for (int k = arrayExt.LBounds[2]; k <= index[2]; k++)
+                                           for (int k = arrayExt.LBounds[2]; k <= maxIndices[2]; k++)
 		                                   {
 				                                subScript.Add(i + "_" + j + "_" + k + "_");
-		                                        index2.Add(i.ToString() + "," + j.ToString() + "," + k.ToString());
+		                                        browseIndices.Add(i.ToString() + "," + j.ToString() + "," + k.ToString());
                                            }
                                         }
 			                        }
@@ -177,11 +176,9 @@ namespace TWCatTagProvider
                             {
                                 for (int i=0; i<subScript.Count; i++)
                                 {
-                                    string s = subScript[i];
-                                    string s2 = index2[i];
                                     strLength = GetStrLength(type);
 
-                                    listInfo.Add(new Info(name + "_" + s, info.Type, "", name + "[" + s2 + "]", strLength));
+                                    listInfo.Add(new Info(name + "_" + subScript[i], info.Type, "", name + "[" + browseIndices[i] + "]", strLength));
                                 }
                             }
                         }

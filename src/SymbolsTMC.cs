@@ -187,8 +187,7 @@ namespace TWCatTagProvider
 				int j = type.IndexOf(')');
 				if (i > 0 && j > 0)
 				{
-					string tmp = type.Substring(0, i);
-					type = tmp;
+					type = type.Substring(0, i);
 				}
 				listInfo.Add(new Info(name, type, "", strLength));
 			}
