@@ -48,17 +48,15 @@ namespace TWCatTagProvider
                 if (itrArray != null)
                 {
                     string nameTable = "[";
-                    int[] arg;
                     while (itrArray.MoveNext())
                     {
                         // Each ArrayInfo holds a lower bound and an element count, so the upper
                         // bound is LBound + Elements - 1. For example, LBound 1 and 10 elements
                         // give 10.
-                        arg = new int[] { Convert.ToInt32(itrArray.Current.SelectSingleNode("LBound").Value),
-                                          Convert.ToInt32(itrArray.Current.SelectSingleNode("Elements").Value)
-                        };
-                        nameTable += (arg[0] + arg[1] - 1).ToString();
-                        LBounds.Add(arg[0]);
+                        int lBound = Convert.ToInt32(itrArray.Current.SelectSingleNode("LBound").Value);
+                        int elements = Convert.ToInt32(itrArray.Current.SelectSingleNode("Elements").Value);
+                        nameTable += (lBound + elements - 1).ToString();
+                        LBounds.Add(lBound);
                         // CurrentPosition is 1-based, so a comma goes after every dimension except
                         // the last, giving "[10,4]".
                         if (itrArray.CurrentPosition < itrArray.Count)

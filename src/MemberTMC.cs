@@ -26,8 +26,6 @@ namespace TWCatTagProvider
             if (itrSubItems != null)
             {
                 XPathNavigator xPathNav2;
-                string[] info;
-                Info member;
                 foreach (XPathNavigator xPathNav in itrSubItems)
                 {
                     if (xPathNav.HasChildren)
@@ -37,14 +35,10 @@ namespace TWCatTagProvider
                         // taken as the member's type.
                         if (xPathNav2.MoveToFirstChild() && xPathNav2.Name == "Name")
                         {
-                            info = new string[2];
-                            info[0] = xPathNav2.Value;
+                            string name = xPathNav2.Value;
 
                             xPathNav2.MoveToNext();
-                            info[1] = xPathNav2.Value;
-
-                            member = new Info(info[0], info[1]);
-                            SymbolsTMC.FillList(_members, xPathNav, member.Name, member.Type, isEndMembers, ref alreadyVisited);
+                            SymbolsTMC.FillList(_members, xPathNav, name, xPathNav2.Value, isEndMembers, ref alreadyVisited);
                         }
                     }
                 }
@@ -62,8 +56,6 @@ namespace TWCatTagProvider
                 return false;
 
             XPathNavigator xPathNav2;
-            string[] info;
-            Info member;
 
             foreach (XPathNavigator xPathNav in itrSubItems)
             {
@@ -71,19 +63,16 @@ namespace TWCatTagProvider
                 {
                     xPathNav2 = xPathNav.Clone();
                     xPathNav2.MoveToFirstChild();
-                    info = new string[2];
-                    info[0] = xPathNav2.Value;
                     xPathNav2.MoveToNext();
-                    info[1] = xPathNav2.Value;
-                    member = new Info(info[0], info[1]);
+                    string type = xPathNav2.Value;
 
                     // A member that is a class, or an array whose elements can still be expanded,
                     // means this structure is not an end structure.
                     if (SymbolsTMC.IsClassOrArray(xPathNav))
                     {
-                        if (Symbols.IsArray(member.Type))
+                        if (Symbols.IsArray(type))
                         {
-                            Array array = new Array(member.Type);
+                            Array array = new Array(type);
                             if (!array.IsEndStructure())
                                 return false;
                         }

@@ -47,7 +47,7 @@ namespace TWCatTagProvider
                 return null;
             if (_adsAssembly != null)
                 return _adsAssembly;
-            using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("TWCatTagProvider." + "TwinCAT.Ads.dll"))
+            using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("TWCatTagProvider.TwinCAT.Ads.dll"))
             {
                 byte[] assemblyData = new byte[stream.Length];
                 stream.Read(assemblyData, 0, assemblyData.Length);

@@ -26,7 +26,7 @@ namespace TWCatTagProvider
         /// Recursive entry point; alreadyVisited is passed by ref so nested array and member
         /// expansion share one stack across the whole descent of a symbol.
         /// </summary>
-        public static void FillList(List<Info> listInfo, XPathNavigator xPathNav, string name, string type, bool isEndMember, ref System.Collections.Generic.Stack<string> alreadyVisited) 
+        public static void FillList(List<Info> listInfo, XPathNavigator xPathNav, string name, string type, bool isEndMember, ref Stack<string> alreadyVisited) 
 		{
 			// Pointers, function blocks and enums are never expanded; each becomes one POINTER
 			// entry that is later published as a cloud URL tag.
@@ -197,7 +197,7 @@ namespace TWCatTagProvider
 		/// Adds "name.member" for every member of a non-final structure; a final structure becomes
 		/// one entry, using the enum's base type if the node has EnumInfo.
 		/// </summary>
-		public static void FillMemberList(List<Info> listInfo, string name, string type, string classID, int? strLength, ref System.Collections.Generic.Stack<string> alreadyVisited)
+		public static void FillMemberList(List<Info> listInfo, string name, string type, string classID, int? strLength, ref Stack<string> alreadyVisited)
 		{
 			MemberTMC memberTMC = new MemberTMC(classID);
 			if (!memberTMC.IsEndStructure())

@@ -28,8 +28,7 @@ namespace TWCatTagProvider
 			XPathDocument xmlDoc = new XPathDocument(fullPathTmc);
 			if (xmlDoc != null)
 			{
-				XPathNavigator xpathNav;
-				xpathNav = xmlDoc.CreateNavigator();
+				XPathNavigator xpathNav = xmlDoc.CreateNavigator();
 				if (xpathNav != null && xpathNav.HasChildren && xpathNav.MoveToFirstChild())
 				{
 					// MemberTMC lookups query this document through the shared static navigator,
@@ -39,7 +38,7 @@ namespace TWCatTagProvider
 					List<Info> listInfo = new List<Info>();
 					foreach (XPathNavigator node in xpathNav.Select(xpathNav.Name == "TcModuleClass" ? "descendant::Modules" : "descendant::Module"))
 					{
-						System.Collections.Generic.Stack<string> alreadyVisited = new System.Collections.Generic.Stack<string>();
+						Stack<string> alreadyVisited = new Stack<string>();
 						 Modules.FillList(listInfo, node, ref alreadyVisited);
 					}
 
@@ -57,7 +56,7 @@ namespace TWCatTagProvider
 
 								// NOTE: This next part is done because we don't support structure in structure, so you look here what is a type in the structure
 								MemberTMC memberInfo = new MemberTMC(info.ClassId);
-								System.Collections.Generic.Stack<string> alreadyVisited = new System.Collections.Generic.Stack<string>();
+								Stack<string> alreadyVisited = new Stack<string>();
 								Info[] members = memberInfo.GetMembers(true, ref alreadyVisited);
 								bool pointerExist = false;
 								foreach (Info i in members)

@@ -25,8 +25,7 @@ namespace TWCatTagProvider
 			XPathDocument xmlDoc = new XPathDocument(fullPathTpy);
 			if (xmlDoc != null)
 			{
-				XPathNavigator xpathNav;
-				xpathNav = xmlDoc.CreateNavigator();
+				XPathNavigator xpathNav = xmlDoc.CreateNavigator();
 				if (xpathNav != null)
 				{
 					// Member lookups query this document through the shared static navigator, so
@@ -41,13 +40,11 @@ namespace TWCatTagProvider
                             XPathNavigator n = node.Clone();
                             n.MoveToFirstChild();
                             // Reads the first child as the symbol name and the second as its type.
-                            string[] symbols = new string[2];
-                            symbols[0] = n.Value;
+                            string name = n.Value;
                             n.MoveToNext();
-                            symbols[1] = n.Value;
 
-                            System.Collections.Generic.Stack<string> alreadyVisited = new System.Collections.Generic.Stack<string>();
-                            Symbols.FillList(listInfo, node, symbols[0], symbols[1], false, ref alreadyVisited);
+                            Stack<string> alreadyVisited = new Stack<string>();
+                            Symbols.FillList(listInfo, node, name, n.Value, false, ref alreadyVisited);
                         }
 					}
 
@@ -64,7 +61,7 @@ namespace TWCatTagProvider
 								Member m = new Member(info.Type);
 								m.UseClassID(info.ClassId);
 
-								System.Collections.Generic.Stack<string> alreadyVisited = new System.Collections.Generic.Stack<string>();
+								Stack<string> alreadyVisited = new Stack<string>();
 								Info[] members = m.GetMembers(true, ref alreadyVisited);
 								bool pointerExist = false;
 								foreach (Info i in members)

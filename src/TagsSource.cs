@@ -19,10 +19,8 @@ namespace TWCatTagProvider
 			{
 				XmlDocument doc = new XmlDocument();
 				doc.Load(_config.FullPathSourceFile);
-				XmlNode xmlNode = doc.DocumentElement;
-				string xmlElement = xmlNode.Name;
 				// A PlcProjectInfo root selects the TPY format; any other root is read as TMC.
-				switch (xmlElement)
+				switch (doc.DocumentElement.Name)
 				{
 					case "PlcProjectInfo":
 						TPYManager manager = new TPYManager(Structures, _config.FullPathSourceFile, SourceName);
