@@ -328,26 +328,17 @@ namespace TWCatTagProvider
             
         public static bool IsBoolTypes(string type)
         {
-            List<string> types = new List<string>();
-            types.AddRange(Symbols._boolTypes);
-
-            return types.Contains(type);
+            return _boolTypes.Contains(type);
         } 
 
         public static bool IsIntTypes(string type)
         {
-            List<string> types = new List<string>();
-            types.AddRange(Symbols._intTypes);
-
-            return types.Contains(type);
+            return _intTypes.Contains(type);
         } 
 
         public static bool IsRealTypes(string type)
         {
-            List<string> types = new List<string>();
-            types.AddRange(Symbols._realTypes);
-
-            return types.Contains(type);
+            return _realTypes.Contains(type);
         }
 
         /// <summary>
@@ -355,9 +346,6 @@ namespace TWCatTagProvider
         /// </summary>
         public static bool IsStringTypes(string type)
         {
-            List<string> types = new List<string>();
-            types.AddRange(Symbols._stringTypes);
-
             int pos1 = type.IndexOf('(');
             string s;
             if (pos1 == -1)
@@ -369,15 +357,12 @@ namespace TWCatTagProvider
                 s = type.Substring(0, pos1);
             }
 
-            return types.Contains(s);
+            return _stringTypes.Contains(s);
         }
 
         public static bool IsPointerTypes(string type)
         {
-            List<string> types = new List<string>();
-            types.AddRange(Symbols._pointerTypes);
-
-            return types.Contains(type);
+            return _pointerTypes.Contains(type);
         }
 
         /// <summary>

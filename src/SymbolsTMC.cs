@@ -339,23 +339,17 @@ namespace TWCatTagProvider
 
 		public static bool IsBoolTypes(string type)
 		{
-			List<string> typeList = new List<string>();
-			typeList.AddRange(_boolTypes);
-			return typeList.Contains(type);
+			return _boolTypes.Contains(type);
 		}
 
 		public static bool IsIntTypes(string type)
 		{
-			List<string> typeList = new List<string>();
-			typeList.AddRange(_intTypes);
-			return typeList.Contains(type);
+			return _intTypes.Contains(type);
 		}
 
 		public static bool IsRealTypes(string type)
 		{
-			List<string> typeList = new List<string>();
-			typeList.AddRange(_realTypes);
-			return typeList.Contains(type);
+			return _realTypes.Contains(type);
 		}
 
 		/// <summary>
@@ -363,22 +357,18 @@ namespace TWCatTagProvider
 		/// </summary>
 		public static bool IsStringTypes(string type)
 		{
-			List<string> typeList = new List<string>();
-			typeList.AddRange(_stringTypes);
 			int indexOfBracket = type.IndexOf('(');
 			string typeToTest;
 			if (indexOfBracket == -1)
 				typeToTest = type;
 			else
 				typeToTest = type.Substring(0,indexOfBracket);
-			return typeList.Contains(typeToTest);
+			return _stringTypes.Contains(typeToTest);
 		}
         
 		public static bool IsPointerTypes(string type)
 		{
-			List<string> typeList = new List<string>();
-			typeList.AddRange(_pointerTypes);
-			return typeList.Contains(type);
+			return _pointerTypes.Contains(type);
 		}
 
 		private static bool IsPointer(XPathNavigator xPathNav)
