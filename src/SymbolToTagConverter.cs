@@ -205,8 +205,7 @@ namespace TWCatTagProvider
             int n = retName.IndexOf('.');
             if(n > 0)
             {
-                string s = retName.Substring(0, n);
-                retName = s + "/" + retName.Substring(n + 1);
+                retName = retName.Substring(0, n) + "/" + retName.Substring(n + 1);
             }
             n = retName.LastIndexOf(']');
             if(n+1 == retName.Length)
